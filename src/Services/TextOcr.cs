@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using Tesseract;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
 
 namespace RepTracker.Services
 {

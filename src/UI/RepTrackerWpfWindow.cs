@@ -733,7 +733,7 @@ public partial class RepTrackerWpfWindow : Window
     }
 
     /// <summary>WinForms button styled with the host theme.</summary>
-    private static System.Windows.Forms.Button MakeWfButton(string text, System.Drawing.Font font,
+    internal static System.Windows.Forms.Button MakeWfButton(string text, System.Drawing.Font font,
         System.Drawing.Color fg, System.Drawing.Color bg, System.Drawing.Color accent)
     {
         var b = new System.Windows.Forms.Button

@@ -50,11 +50,11 @@ public class RepDatabaseTests
     [Fact]
     public void ExportCsv_QuotesFieldsWithSeparatorOrQuote()
     {
-        TestAppData.Fresh();
+        var dir = TestAppData.Fresh();
         var db = new RepDatabase();
         db.Add(Entry("Cargo; run \"B\"", 1, "Red Wind"));
 
-        var lines = File.ReadAllLines(db.ExportCsv(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv")));
+        var lines = File.ReadAllLines(db.ExportCsv(Path.Combine(dir, "export.csv")));
 
         Assert.StartsWith("Timestamp;MissionName;Company;", lines[0]);
         Assert.StartsWith("2026-03-01 12:01:00;\"Cargo; run \"\"B\"\"\";Red Wind;", lines[1]);

@@ -45,12 +45,13 @@ public sealed class RepTrackerPlugin : IAddon
         _settingsFile = Path.Combine(Path.GetDirectoryName(_db.FilePath)!, "settings.json");
         LoadSettings();
         _db.Load();
+        var entries = _db.GetAll();
         _tax = new TaxonomyStore(_log);
         _tax.Load();
-        _tax.LearnFrom(_db.GetAll());
+        _tax.LearnFrom(entries);
         _cats = new CategoryStore(_log);
         _cats.Load();
-        _cats.RebuildFrom(_db.GetAll());
+        _cats.RebuildFrom(entries);
 
         var tessdata = Path.Combine(Path.GetDirectoryName(typeof(RepTrackerPlugin).Assembly.Location) ?? "", "tessdata");
         _ocr = new OcrService(tessdata, _log);
@@ -295,8 +296,9 @@ public sealed class RepTrackerPlugin : IAddon
 
     private void OnEntryEdited()
     {
-        _tax.LearnFrom(_db.GetAll());
-        _cats.RebuildFrom(_db.GetAll());
+        var entries = _db.GetAll();
+        _tax.LearnFrom(entries);
+        _cats.RebuildFrom(entries);
         _window.UpdateCategories(_cats.GetAll(), null, null);
         _window.RefreshData();
     }

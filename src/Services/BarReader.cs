@@ -638,9 +638,20 @@ namespace RepTracker.Services
                     {
                         return;
                     }
-                    // A null result keeps the current data. Any parse error is logged and also
-                    // keeps the current data.
-                    var d = System.Text.Json.JsonSerializer.Deserialize<Data>(File.ReadAllText(_file), Opts);
+                    // A null result keeps the current data. A parse error keeps it too, and the
+                    // malformed file is kept as categories.json.bad so the next save does not
+                    // overwrite it.
+                    Data? d;
+                    try
+                    {
+                        d = System.Text.Json.JsonSerializer.Deserialize<Data>(File.ReadAllText(_file), Opts);
+                    }
+                    catch (System.Text.Json.JsonException ex)
+                    {
+                        File.Move(_file, _file + ".bad", true);
+                        _log?.Invoke("[RepTracker] Malformed categories kept as categories.json.bad: " + ex.Message);
+                        return;
+                    }
                     if (d != null)
                     {
                         _data = d;

@@ -95,7 +95,12 @@ public sealed class LogWatcher : IDisposable
                 // open for writing.
                 using var fs = new FileStream(_logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 fs.Seek(_offset, SeekOrigin.Begin);
-                using var sr = new StreamReader(fs, Encoding.UTF8);
+                var buf = new byte[len - _offset];
+                var read = fs.ReadAtLeast(buf, buf.Length, throwOnEndOfStream: false);
+                // Only lines that end in '\n' are parsed; a line the game is still writing stays
+                // behind the offset until a later event finds it whole.
+                var complete = buf.AsSpan(0, read).LastIndexOf((byte)'\n') + 1;
+                using var sr = new StringReader(Encoding.UTF8.GetString(buf, 0, complete));
                 string? line;
                 while ((line = sr.ReadLine()) != null)
                 {
@@ -108,9 +113,7 @@ public sealed class LogWatcher : IDisposable
                         catch (Exception hex) { _log?.Invoke($"[RepTracker] Handler error: {hex.Message}"); }
                     }
                 }
-                // Because the StreamReader buffers ahead, fs.Position is where the stream has read
-                // to, not the end of the last parsed line.
-                _offset = fs.Position;
+                _offset += complete;
             }
             catch (IOException) { /* wird gerade geschrieben, nächstes Event liest erneut */ }
             catch (Exception ex) { _log?.Invoke($"[RepTracker] ReadNewLines error: {ex.Message}"); }

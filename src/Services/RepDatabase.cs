@@ -38,9 +38,17 @@ public sealed class RepDatabase
                 if (!File.Exists(_file))
                     return;
                 var json = File.ReadAllText(_file);
-                var list = JsonSerializer.Deserialize<List<RepEntry>>(json, JsonOpts);
-                // Cleared only after a successful parse, so a corrupt file keeps what was in
-                // memory and just logs.
+                List<RepEntry>? list;
+                try { list = JsonSerializer.Deserialize<List<RepEntry>>(json, JsonOpts); }
+                catch (JsonException ex)
+                {
+                    // A corrupt file is kept as entries.json.bad, so the next save does not
+                    // overwrite it, and what was in memory stays.
+                    File.Move(_file, _file + ".bad", true);
+                    _log?.Invoke($"[RepTracker] Malformed entries kept as entries.json.bad: {ex.Message}");
+                    return;
+                }
+                // Cleared only after a successful parse.
                 _entries.Clear();
                 if (list != null)
                     _entries.AddRange(list);

@@ -73,7 +73,15 @@ namespace RepTracker.Services
                     {
                         // A file holding "null" deserializes to null and leaves the empty default
                         // data in place, which then gets seeded below.
-                        Data d = JsonSerializer.Deserialize<Data>(File.ReadAllText(_file), Opts);
+                        Data? d = null;
+                        try { d = JsonSerializer.Deserialize<Data>(File.ReadAllText(_file), Opts); }
+                        catch (JsonException ex)
+                        {
+                            // A malformed file is kept as taxonomy.json.bad, so the seed saved
+                            // below does not overwrite it.
+                            File.Move(_file, _file + ".bad", true);
+                            _log?.Invoke("[RepTracker] Malformed taxonomy kept as taxonomy.json.bad: " + ex.Message);
+                        }
                         if (d != null) _data = d;
                     }
                     bool changed = false;

@@ -26,6 +26,24 @@ public class LogWatcherTests
     }
 
     [Fact]
+    public void LineWrittenInTwoParts_IsParsedOnceWhole()
+    {
+        var log = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Game.log");
+        File.WriteAllText(log, "");
+        var events = new ConcurrentQueue<LogEvent>();
+        using var watcher = new LogWatcher(log, events.Enqueue);
+        watcher.Start();
+
+        var line = string.Format(Accepted, "Split");
+        File.AppendAllText(log, line[..40]);
+        Thread.Sleep(500);
+        File.AppendAllText(log, line[40..]);
+
+        Assert.True(TestAppData.WaitFor(() => !events.IsEmpty));
+        Assert.Equal("Split", Assert.Single(events).MissionName);
+    }
+
+    [Fact]
     public void ShorterFile_IsReadFromItsStart()
     {
         var log = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Game.log");

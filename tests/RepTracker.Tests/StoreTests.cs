@@ -48,6 +48,19 @@ public class RepDatabaseTests
     }
 
     [Fact]
+    public void MalformedFile_IsKeptAsideBeforeTheNextSave()
+    {
+        var dir = TestAppData.Fresh();
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "entries.json"), "[{ \"MissionName\": \"Hand edit\" ");
+        var db = new RepDatabase();
+        db.Load();
+        db.Add(Entry("After", 1));
+
+        Assert.Equal("[{ \"MissionName\": \"Hand edit\" ", File.ReadAllText(Path.Combine(dir, "entries.json.bad")));
+    }
+
+    [Fact]
     public void ExportCsv_QuotesFieldsWithSeparatorOrQuote()
     {
         var dir = TestAppData.Fresh();
@@ -79,6 +92,17 @@ public class TaxonomyStoreTests
         Assert.Equal(RankData.CompanyNames.OrderBy(n => n, StringComparer.OrdinalIgnoreCase), tax.CompanyNames());
         Assert.Equal(new[] { "Standing", "Hauling" }, tax.DepartmentsFor("covalex"));
         Assert.True(File.Exists(Path.Combine(dir, "taxonomy.json")));
+    }
+
+    [Fact]
+    public void MalformedFile_IsKeptAside_AndTheListIsSeeded()
+    {
+        var dir = TestAppData.Fresh();
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "taxonomy.json"), "{ \"Companies\": [ { \"Name\": \"Mine\" ");
+
+        Assert.Equal(RankData.CompanyNames.Length, Loaded().CompanyNames().Count);
+        Assert.Equal("{ \"Companies\": [ { \"Name\": \"Mine\" ", File.ReadAllText(Path.Combine(dir, "taxonomy.json.bad")));
     }
 
     [Fact]
@@ -168,6 +192,19 @@ public class CategoryStoreTests
         Assert.Equal("Rookie", cat.Rank);
         Assert.Equal(5, cat.CurrentPercent);
         Assert.Equal(3, cat.Measurements);
+    }
+
+    [Fact]
+    public void MalformedFile_IsKeptAsideBeforeTheNextSave()
+    {
+        var dir = TestAppData.Fresh();
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "categories.json"), "{ \"FactionMap\": { ");
+        var cats = new CategoryStore();
+        cats.Load();
+        cats.LearnMapping("Covalex_Dispatch", "Covalex · Hauling");
+
+        Assert.Equal("{ \"FactionMap\": { ", File.ReadAllText(Path.Combine(dir, "categories.json.bad")));
     }
 
     [Fact]

@@ -137,7 +137,7 @@ public sealed class RegionSelector : Form
     // Darken everything outside the selection.
     using (var dim = new SolidBrush(Color.FromArgb(120, 0, 0, 0)))
     {
-      var region = new Region(ClientRectangle);
+      using var region = new Region(ClientRectangle);
       region.Exclude(_selection);
       g.FillRegion(dim, region);
     }

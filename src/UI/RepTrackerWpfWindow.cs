@@ -104,9 +104,10 @@ public partial class RepTrackerWpfWindow : Window
         BtnRefresh.Click += (_, _) => RefreshData();
         BtnSettings.Click += (_, _) => OpenSettings();
 
-        // Category cascade: Company chosen → its departments, their ranks
-        CompanyCombo.SelectionChanged += (_, _) => { if (!_suppressCascade) { UpdateDepartmentOptions(); UpdateRankOptions(); SyncRankFromCategory(); } };
-        DeptCombo.SelectionChanged += (_, _) => { if (!_suppressCascade) { UpdateRankOptions(); SyncRankFromCategory(); } };
+        // Category cascade: Company chosen → its departments, their ranks. During SelectionChanged
+        // the combo's Text still holds the old value, so the picked item is taken over first.
+        CompanyCombo.SelectionChanged += (_, e) => { if (!_suppressCascade) { if (e.AddedItems.Count > 0) CompanyCombo.Text = e.AddedItems[0] as string; UpdateDepartmentOptions(); UpdateRankOptions(); SyncRankFromCategory(); } };
+        DeptCombo.SelectionChanged += (_, e) => { if (!_suppressCascade) { if (e.AddedItems.Count > 0) DeptCombo.Text = e.AddedItems[0] as string; UpdateRankOptions(); SyncRankFromCategory(); } };
         CompanyCombo.LostFocus += (_, _) => UpdateDepartmentOptions();
         DeptCombo.LostFocus += (_, _) => UpdateRankOptions();
 
@@ -139,7 +140,13 @@ public partial class RepTrackerWpfWindow : Window
         Closed += (_, _) =>
         {
             _closed = true;
-            try { _taxEditor?.Close(); _analysisWindow?.Close(); } catch { /* nothing to do */ }
+            try
+            {
+                _taxEditor?.Close(); _analysisWindow?.Close();
+                if (_settingsForm is { IsDisposed: false }) _settingsForm.Close();
+                if (_editForm is { IsDisposed: false }) _editForm.Close();
+            }
+            catch { /* nothing to do */ }
         };
 
         RefreshData();

@@ -198,9 +198,9 @@ namespace RepTracker.Services
                         // The percentage is relative to the strip width, not BarRightX-BarLeftX.
                         // These differ when the capture clips the right end. For example, arrow=50
                         // with w=200 gives 25%.
-                        float pct2 = Math.Clamp(100f * arrow / w, 0f, 100f);
-                        _log?.Invoke($"[RepTracker] Auto measure (arrow): x={x0 + arrow} ({cl.Count} rows) -> {pct2:0.0}%");
-                        return new BarReading { Ok = true, Percent = pct2, ArrowX = x0 + arrow };
+                        float pct = Math.Clamp(100f * arrow / w, 0f, 100f);
+                        _log?.Invoke($"[RepTracker] Auto measure (arrow): x={x0 + arrow} ({cl.Count} rows) -> {pct:0.0}%");
+                        return new BarReading { Ok = true, Percent = pct, ArrowX = x0 + arrow };
                     }
                     _log?.Invoke($"[RepTracker] Auto ambiguous: {spans.Count} arrow candidates -> click manually.");
                     // The reason "DelphiNotOpen" also covers the ambiguous case, so callers can't

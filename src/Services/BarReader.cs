@@ -65,7 +65,7 @@ namespace RepTracker.Services
         // ---------- color tests ----------
         // Arrow / right-end-marker cyan: mostly green+blue, clearly above red.
         private static bool Cyan(byte r, byte g, byte b) =>
-            g > 130 && b > 105 && g > r + RightEndTolerance;
+            g > 130 && b > 105 && g > r + 40;
         // Strong saturated cyan — the arrow fill, which beats the thin dark-teal bar border.
         private static bool StrongCyan(byte r, byte g, byte b) =>
             g > 200 && b > 195 && r < 95;
@@ -239,7 +239,7 @@ namespace RepTracker.Services
         public BarReading MeasureBand(Bitmap band, int barWidth, int expectedRightEnd = -1)
         {
             int W = band.Width, H = band.Height;
-            if (W < RightEndTolerance || H < 10 || barWidth < 20)
+            if (W < 40 || H < 10 || barWidth < 20)
             {
                 return new BarReading { Ok = false, Reason = "Error" };
             }

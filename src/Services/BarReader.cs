@@ -724,12 +724,12 @@ namespace RepTracker.Services
 
         private static string Prettify(string s)
         {
-            // "Stanton1_Lagrange-L1" -> "Stanton1 Lagrange-L1"
-            string r = System.Text.RegularExpressions.Regex
+            // "Stanton1_Lagrange-L1" -> "Stanton1 Lagrange-L1"; hyphens stay visible so different
+            // spawn points stay distinguishable.
+            return System.Text.RegularExpressions.Regex
                 .Replace(s, "(?<=[a-z0-9])(?=[A-Z])", " ")   // space before an uppercase letter after a lowercase letter or digit
                 .Replace('_', ' ')
                 .Trim();
-            return r; // keep hyphens visible so different spawn points stay distinguishable
         }
 
         /// <summary>Remembers which category a log location belongs to.</summary>
@@ -751,7 +751,7 @@ namespace RepTracker.Services
         /// Remembers each (location → category, rank) triple seen in the game log. Changed
         /// values replace the stored ones; the file is only written when something changed.
         /// </summary>
-        public void LearnMappings(System.Collections.Generic.IEnumerable<(string Location, string Category, string Rank)> triples)
+        public void LearnMappings(IEnumerable<(string Location, string Category, string Rank)> triples)
         {
             if (triples == null)
             {

@@ -1,8 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
-using Tesseract;
-using ImageFormat = System.Drawing.Imaging.ImageFormat;
 using RepTracker.Models;
 
 namespace RepTracker.Services;

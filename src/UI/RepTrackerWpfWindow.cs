@@ -266,12 +266,12 @@ public partial class RepTrackerWpfWindow : Window
                 var rank = list.Last().Rank;
                 // Zero deltas (below 0.001 in magnitude) are left out of the averages, so measured
                 // missions with no gain do not drag the per-mission rate toward zero.
-                var sol  = list.Where(e => Math.Abs(e.RepPercentDelta) > 0.001f).ToList();
-                float perMission = sol.Count > 0 ? sol.Average(e => e.RepPercentDelta) : 0f;
+                var nonZero = list.Where(e => Math.Abs(e.RepPercentDelta) > 0.001f).ToList();
+                float perMission = nonZero.Count > 0 ? nonZero.Average(e => e.RepPercentDelta) : 0f;
                 // Gain scaled up to one person: each delta is multiplied by its party size
                 // (minimum 1), so a +2.0% mission in a 3-party counts as +6.0%.
-                float perPers    = sol.Count > 0 ? sol.Average(e => e.RepPercentDelta * Math.Max(1, e.PartySize)) : 0f;
-                float avgParty   = sol.Count > 0 ? (float)sol.Average(e => Math.Max(1, e.PartySize)) : 1f;
+                float perPers    = nonZero.Count > 0 ? nonZero.Average(e => e.RepPercentDelta * Math.Max(1, e.PartySize)) : 0f;
+                float avgParty   = nonZero.Count > 0 ? (float)nonZero.Average(e => Math.Max(1, e.PartySize)) : 1f;
                 var asBefore = avgParty > 1.05f ? $"  (in {avgParty:0.#}-party: +{perMission:0.0}%/dir)" : "";
                 // Solo forecast: missions left = ceil((100 − current%) / gain per person). For
                 // example, at 40.0% with a +2.0% average in a 3-party, perPers is 6.0 and the
